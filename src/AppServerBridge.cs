@@ -439,18 +439,18 @@ namespace AppServerBridge
             }
             catch (CommunicationException ex)
             {
-                // Connection and timeout failures here return 0 with the message in p_txtError
-                // instead of throwing. InicializaServer therefore sees 0, not 1, and goes on to
-                // retry the original call on the new channel.
+                // Connection and timeout failures here return 1, the failure code, with the
+                // message in p_txtError instead of throwing. InicializaServer therefore raises that
+                // message as a COM error and does not retry the original call.
                 p_data_out = 0;
                 p_txtError = ex.Message;
-                return 0;
+                return 1;
             }
             catch (TimeoutException ex)
             {
                 p_data_out = 0;
                 p_txtError = ex.Message;
-                return 0;
+                return 1;
             }
             catch (Exception exception3)
             {

@@ -271,5 +271,17 @@ namespace AppServerBridge.Tests
                 Assert.Equal(2, AppServerService.Calls.Count(call => call == "ProgramLogin({\"rita\", \"secret\"})"));
             }
         }
+
+        [Fact]
+        public void ProgramLoginFailsWhenTheLoginBreaksOffOnTheWire()
+        {
+            using (var proxy = LoggedIn())
+            {
+                this.server.Restart();
+                Assert.Equal(1, proxy.ProgramLogin(new object[] { "ana", "secret" }, out _, out string error));
+                Assert.NotEmpty(error);
+                Assert.DoesNotContain("no user", error);
+            }
+        }
     }
 }

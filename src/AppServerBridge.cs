@@ -43,7 +43,7 @@ namespace AppServerBridge
             {
                 object obj2 = this.com.AS_ApplyUpdates(ProviderName, Delta, MaxErrors, out ErrorCount, ref OwnerData);
                 // A null result is returned to COM as DBNull.Value rather than null. The retry
-                // paths below keep the same rule.
+                // path below keeps the same rule.
                 if (obj2 == null)
                 {
                     return DBNull.Value;
@@ -67,15 +67,11 @@ namespace AppServerBridge
                 }
                 return obj3;
             }
-            catch (TimeoutException)
+            catch (TimeoutException exception3)
             {
+                // The server may already have applied the delta, so it is not sent again.
                 this.InicializaServer();
-                object obj4 = this.com.AS_ApplyUpdates(ProviderName, Delta, MaxErrors, out ErrorCount, ref OwnerData);
-                if (obj4 == null)
-                {
-                    return DBNull.Value;
-                }
-                return obj4;
+                throw new COMException(exception3.GetType().FullName + this.Message);
             }
             catch (Exception exception2)
             {
@@ -405,14 +401,11 @@ namespace AppServerBridge
                 pDataOUT = outArray2;
                 return num;
             }
-            catch (TimeoutException)
+            catch (TimeoutException exception2)
             {
+                // The server may already have run the statement, so it is not sent again.
                 this.InicializaServer();
-                object[] objArray3 = (object[])pDataIN;
-                object[] outArray3;
-                int num2 = this.com.EjecutarSQL(objArray3, out outArray3, out pStError);
-                pDataOUT = outArray3;
-                return num2;
+                throw new COMException(exception2.GetType().FullName + "  " + this.Message);
             }
             catch (Exception exception3)
             {
@@ -541,8 +534,11 @@ namespace AppServerBridge
         {
             g_valueA = valueA;
             g_valueB = valueB;
-            // Each call replaces the channel without closing the previous one. Dispose only closes
-            // the channel that is current at that point.
+            // Each call aborts the previous channel and replaces it. Dispose closes the current one.
+            if (this.com != null)
+            {
+                ((IClientChannel)this.com).Abort();
+            }
             this.com = new KactusDiscovery.ServiceWrapper<ServiceReference.IAppServerService>(valueA, valueB).Channel;
         }
 

@@ -4,8 +4,11 @@ namespace AppServerBridge.Tests
     using System.Linq;
     using System.Net;
     using System.Net.Sockets;
+    using System.Reflection;
     using System.Runtime.InteropServices;
     using System.ServiceModel;
+    using System.Threading;
+    using System.Threading.Tasks;
     using AppServer;
     using Xunit;
 
@@ -52,6 +55,29 @@ namespace AppServerBridge.Tests
         {
             object ownerData = "";
             proxy.AS_ApplyUpdates(provider, System.Text.Encoding.UTF8.GetBytes(data), -1, out _, ref ownerData);
+        }
+
+        /// <summary>
+        /// Makes the call time out on the client while the server still runs it: the server is
+        /// held for two seconds, the channel waits one. Gives the count of the logged line.
+        /// </summary>
+        private static int TimedOutRuns(ComAppServerProxy proxy, Action call, string line)
+        {
+            var channel = (IContextChannel)typeof(ComAppServerProxy).GetField("com", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(proxy);
+            channel.OperationTimeout = TimeSpan.FromSeconds(1);
+            Task<Exception> running;
+            lock (AppServerService.Calls)
+            {
+                running = Task.Run(() => Record.Exception(call));
+                Thread.Sleep(2000);
+            }
+            Assert.IsType<COMException>(running.Result);
+            for (int wait = 0; wait < 50 && !AppServerService.Calls.Contains(line); wait++)
+            {
+                Thread.Sleep(100);
+            }
+            Thread.Sleep(300);
+            return AppServerService.Calls.Count(logged => logged == line);
         }
 
         [Fact]
@@ -135,6 +161,7 @@ namespace AppServerBridge.Tests
                 Assert.Equal(new object[] { "SELECT 1", "eva", null }, (object[])dataOut);
                 Assert.Equal(1, proxy.EjecutarSQL(new object[] { "" }, out _, out string error));
                 Assert.Contains("statement", error);
+                Assert.Equal(1, TimedOutRuns(proxy, () => proxy.EjecutarSQL(new object[] { "UPDATE stock" }, out _, out _), "EjecutarSQL({\"UPDATE stock\"})"));
             }
         }
 
@@ -181,6 +208,7 @@ namespace AppServerBridge.Tests
                 Assert.Equal(DBNull.Value, proxy.AS_ApplyUpdates("Apply", new byte[3], 5, out int errors, ref ownerData));
                 Assert.Equal(0, errors);
                 Assert.Equal("AS_ApplyUpdates(\"Apply\", bytes[3], 5, \"o\")", LastCall());
+                Assert.Equal(1, TimedOutRuns(proxy, () => Store(proxy, "Once", "x"), "AS_ApplyUpdates(\"Once\", bytes[1], -1, \"\")"));
             }
         }
 

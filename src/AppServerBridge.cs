@@ -330,8 +330,7 @@ namespace AppServerBridge
         {
             try
             {
-                object[] pDataIN1 = (object[])pDataIN;
-                com.AsignaEmpresa(pDataIN1);
+                com.AsignaEmpresa((object[])pDataIN);
             }
             catch (FaultException exception)
             {
@@ -379,11 +378,10 @@ namespace AppServerBridge
         {
             try
             {
-                object[] objArray = (object[])pDataIN;
                 object[] outArray;
-                int num3 = this.com.EjecutarSQL(objArray, out outArray, out pStError);
+                int result = this.com.EjecutarSQL((object[])pDataIN, out outArray, out pStError);
                 pDataOUT = outArray;
-                return num3;
+                return result;
             }
             catch (FaultException exception)
             {
@@ -395,11 +393,10 @@ namespace AppServerBridge
                 // time. A statement that ran on the server before the connection broke may run
                 // twice.
                 this.InicializaServer();
-                object[] objArray2 = (object[])pDataIN;
-                object[] outArray2;
-                int num = this.com.EjecutarSQL(objArray2, out outArray2, out pStError);
-                pDataOUT = outArray2;
-                return num;
+                object[] outArray;
+                int result = this.com.EjecutarSQL((object[])pDataIN, out outArray, out pStError);
+                pDataOUT = outArray;
+                return result;
             }
             catch (TimeoutException exception2)
             {
@@ -420,11 +417,10 @@ namespace AppServerBridge
                 // The login input is stored before the call so that InicializaServer can replay
                 // this exact login after a reconnect. It is stored even if the call then fails.
                 g_data_in = p_data_in;
-                object[] objArray2 = (object[])p_data_in;
-                object[] objArray;
-                int num = this.com.ProgramLogin(objArray2, out objArray, out p_txtError);
-                p_data_out = objArray;
-                return num;
+                object[] outArray;
+                int result = this.com.ProgramLogin((object[])p_data_in, out outArray, out p_txtError);
+                p_data_out = outArray;
+                return result;
             }
             catch (FaultException exception)
             {
@@ -455,9 +451,7 @@ namespace AppServerBridge
         {
             try
             {
-                object[] objArray = (object[])pDataIN;
-                int num3 = this.com.GenerarRMT(objArray);
-                return num3;
+                return this.com.GenerarRMT((object[])pDataIN);
             }
             catch (FaultException exception)
             {
@@ -479,24 +473,24 @@ namespace AppServerBridge
 
         public int Generic(object pDataIN, out object pDataOUT)
         {
-            object[] objArray;
+            object[] inArray;
             // DBNull is replaced by a one-element array holding an empty string. Any other
             // non-array value throws before the try block, so it is not converted to a
             // COMException.
             if (pDataIN is DBNull)
             {
-                objArray = new object[] { "" };
+                inArray = new object[] { "" };
             }
             else
             {
-                objArray = (object[])pDataIN;
+                inArray = (object[])pDataIN;
             }
             try
             {
-                object[] objArray2;
-                int num2 = this.com.Generic(objArray, out objArray2);
-                pDataOUT = objArray2;
-                return num2;
+                object[] outArray;
+                int result = this.com.Generic(inArray, out outArray);
+                pDataOUT = outArray;
+                return result;
             }
             catch (FaultException exception)
             {
